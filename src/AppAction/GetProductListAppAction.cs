@@ -6,10 +6,7 @@ using Kingdee.K3.PLM.Common.Core.BOSBridge;
 using Kingdee.BOS.JSON;
 using Kingdee.K3.PLM.OpenApi.FileService.Common;
 using Kingdee.K3.PLM.OpenApi.FileService.Model;
-using Kingdee.K3.PLM.OpenApi.FileService.Linq;
-using Kingdee.K3.PLM.OpenApi.FileService.BillInfo;
 using Newtonsoft.Json;
-using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.K3.PLM.OpenApi.FileService.Manager;
 using Kingdee.BOS.Orm.DataEntity;
 
@@ -75,9 +72,10 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                             version = tempModel["FBUILDVER"] == null ? "" : tempModel["FBUILDVER"].ToString()
                        }
                     };
-                    if (tempProductMode.fileId != null && tempProductMode.fileId.Length>0)
+                    List<PPicModel> pics = new ProductManager().GetProductPic(ctx, Convert.ToInt64(tempProductMode.FID));
+                    if (pics.Count > 0)
                     {
-                        tempProductMode.fileId = new ProductManager().GetProductPic(ctx, Convert.ToInt64(tempProductMode.FID))[0].ID;
+                        tempProductMode.fileId = pics[0].ID;
                     }
                     products.Add(tempProductMode);
                 }

@@ -6,10 +6,7 @@ using Kingdee.K3.PLM.Common.Core.BOSBridge;
 using Kingdee.BOS.JSON;
 using Kingdee.K3.PLM.OpenApi.FileService.Common;
 using Kingdee.K3.PLM.OpenApi.FileService.Model;
-using Kingdee.K3.PLM.OpenApi.FileService.Linq;
-using Kingdee.K3.PLM.OpenApi.FileService.BillInfo;
 using Newtonsoft.Json;
-using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.K3.PLM.OpenApi.FileService.Manager;
 
 namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction

@@ -1,5 +1,4 @@
 using Kingdee.BOS.JSON;
-using Kingdee.BOS.Log;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.K3.PLM.Common.Core.BOSBridge;

@@ -1,5 +1,4 @@
 using Kingdee.BOS;
-using Kingdee.BOS.BusinessEntity.YunZhiJia;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
@@ -46,9 +45,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
 
                 string eid = (string)setEntity["FEID"];
                 string rootPath = AppDomain.CurrentDomain.BaseDirectory;
-                // Drops the trailing backslash from the base directory so the App_Data path below
-                // can be appended.
-                string path = rootPath.Substring(0, rootPath.LastIndexOf(@"\"));
+                // Drops the trailing directory separator from the base directory so the App_Data
+                // path below can be appended.
+                string path = rootPath.Substring(0, rootPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
                 // The key file is expected at App_Data\<FEID>.key.
                 string ConfigFilePath = path + "\\App_Data\\" + string.Format("{0}.key", setEntity["FEID"]);

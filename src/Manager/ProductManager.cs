@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.PLM.Common.Core.BOSBridge;
-using Kingdee.K3.PLM.Common.Core.Model.CloudHUB;
 using Kingdee.K3.PLM.Common.Core.Utility;
 using Kingdee.K3.PLM.OpenApi.FileService.Model;
 using Kingdee.BOS.Resource;

@@ -1,4 +1,3 @@
-using Kingdee.K3.PLM.Common.Core.DAS;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;

@@ -1,4 +1,3 @@
-using Kingdee.BOS.Orm;
 using System;
 using System.Collections.Generic;
 using Kingdee.BOS.Resource;
