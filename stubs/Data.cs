@@ -43,6 +43,11 @@ namespace Kingdee.BOS.Orm.DataEntity
             }
         }
 
+        internal void SetStored(string storedName, object value)
+        {
+            values[storedName] = value;
+        }
+
         internal IEnumerable<KeyValuePair<string, object>> StoredValues
         {
             get { return values; }
@@ -123,7 +128,7 @@ namespace Kingdee.K3.PLM.Common.Core.Utility
                         var row = newRow();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                            row.SetStored(reader.GetName(i), reader.IsDBNull(i) ? null : reader.GetValue(i));
                         }
                         rows.Add(row);
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Xunit;
@@ -16,6 +17,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
         public static readonly string Url = Environment.GetEnvironmentVariable("PLM_URL") ?? "http://127.0.0.1:8080";
         const string Db = "Host=127.0.0.1;Username=plm;Password=plm;Database=plm";
         static readonly Random random = new Random();
+        static readonly JsonSerializerSettings ignoreNulls = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 
         readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
 
@@ -31,7 +33,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
         /// <summary>Posts the JSON body as a form (under Mono's System.Web, as the value of a nameless field).</summary>
         public JObject Post(string handler, object body)
         {
-            var content = new StringContent("=" + JObject.FromObject(body), Encoding.UTF8, "application/x-www-form-urlencoded");
+            var content = new StringContent("=" + JsonConvert.SerializeObject(body, ignoreNulls), Encoding.UTF8, "application/x-www-form-urlencoded");
             var response = http.PostAsync(Url + "/" + handler, content).Result;
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }

@@ -51,7 +51,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                     ID = obj["FID"] == null ? "" : obj["FID"].ToString(),
                     annotation = obj["FAnnotation"] == null || obj["FPICTYPE"] == null ? "" : obj["FPICTYPE"] + "," + Convert.ToBase64String((byte[])obj["FAnnotation"]),
                     content = obj["FContent"] == null ? "" : obj["FContent"].ToString(),
-                    createTime = obj["FCreateTime"] == null ? "" : obj["FCreateTime"].ToString(),
+                    createTime = obj["FCreateTime"] == null ? "" : Convert.ToDateTime(obj["FCreateTime"]).ToString("yyyy-MM-dd HH:mm:ss"),
                     createUserOpenId = obj["FCreatUserOpenID"] == null ? "" : obj["FCreatUserOpenID"].ToString(),
                     isTop = obj["FIsTop"] == null ? 0 : int.Parse(obj["FIsTop"].ToString()),
                     title = obj["FTitle"] == null ? "" : obj["FTitle"].ToString()
@@ -138,11 +138,11 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         public DynamicObject UpdateTopic(PLMContext ctx, string title, string content, byte[] annotation, long id, string picType)
         {
             //保存话题到话题表
-            var topic = NewObject(ctx);
+            var topic = Instance.Load(ctx, new object[] { id })[0];
             topic["Title"] = title;
             topic["Content"] = content;
             topic["Annotation"] = annotation;
-            topic["FPICTYPE"] = picType;
+            topic["PICTYPE"] = picType;
             // An update always marks the topic as pinned, regardless of its previous state.
             topic["ISTOP"] = 1;
             var topicSave = Instance.UpdateOrSave(ctx, topic);
@@ -234,7 +234,6 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                 topic.ID = item["ID"] == null ? "" : item["ID"].ToString();
                 topic.annotation = item["Annotation"] == null || item["PICTYPE"] == null ? "" : item["PICTYPE"] + "," + Convert.ToBase64String((byte[])item["Annotation"]);
                 topic.content = item["Content"] == null ? "" : item["Content"].ToString();
-                // Unlike GetTopicList, the time here is formatted as yyyy-MM-dd HH:mm:ss.
                 topic.createTime = item["CreateTime"] == null ? "" : Convert.ToDateTime(item["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss");
                 topic.createUserOpenId = item["CreatUserOpenID"] == null ? "" : item["CreatUserOpenID"].ToString();
                 topic.isTop = item["IsTop"] == null ? 0 : int.Parse(item["IsTop"].ToString());
