@@ -36,5 +36,33 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
             Assert.Null((string)products[0]["fileId"]);
             Assert.Equal("pic" + first, (string)products[1]["fileId"]);
         }
+    
+        [Fact]
+        public void GetProductDetailGivesTheProductWithItsDocumentsAndPictures()
+        {
+            long id = Site.NewId() + 4000000000L;
+            long categoryId = 1010000000000000000L + id;
+            Site.Exec("INSERT INTO T_PLM_CFG_CATEGORY (FID, FCODE) VALUES (@p0, 'LAMPS')", categoryId);
+            Site.AddProduct(id, "desk lamp", "40W", categoryId);
+            Site.AddProductFile(id, "pdf" + id, "manual.pdf");
+            Site.AddProductFile(id, "xls" + id, "parts.xlsx");
+            Site.AddProductFile(id, "png" + id, "front.png");
+
+            var answer = new Site().Plm(new { actionName = "GetProductDetail", productId = id.ToString() });
+
+            var product = answer["data"];
+            Assert.Equal("P" + id, (string)product["code"]);
+            Assert.Equal("desk lamp", (string)product["extend"]["name"]);
+            Assert.Equal("40W", (string)product["extend"]["specification"]);
+            Assert.Equal("M-1", (string)product["extend"]["model"]);
+            Assert.Equal("LAMPS", (string)product["extend"]["type"]);
+            Assert.Equal("V1", (string)product["extend"]["version"]);
+            var files = product["files"].OrderBy(f => (string)f["name"]).ToList();
+            Assert.Equal(new[] { "manual.pdf", "parts.xlsx" }, files.Select(f => (string)f["name"]));
+            Assert.Equal(new[] { "pdf", "excle" }, files.Select(f => (string)f["type"]));
+            Assert.Equal(new[] { "PDF文档", "excle文档" }, files.Select(f => (string)f["typeName"]));
+            Assert.Equal("png" + id, (string)product["pics"].Single()["ID"]);
+            Assert.Equal("png" + id, (string)product["fileId"]);
+        }
     }
 }

@@ -108,8 +108,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             try
             {
                 string appId = "YOUR_LIGHT_APP_ID";
-                // On failure, err receives the exception text and the returned user has null
-                // fields.
+                // On failure, err receives the exception text and no user is returned.
                 var lightApp = LightAppServiceHelper.GetLightAppWithResult(context.BOSContext, ticket, appId);
                 user.userName = lightApp.data.username;
                 user.openId = lightApp.data.openid;
@@ -117,6 +116,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             catch(Exception ex)
             {
                 err = ex.ToString();
+                user = null;
             }
             return user;
         }
