@@ -30,7 +30,12 @@ fi
 psql_admin() { su postgres -c "psql -q -tA -c \"$1\""; }
 [ "$(psql_admin "select 1 from pg_roles where rolname='plm'")" = 1 ] || psql_admin "create role plm login password 'plm'"
 [ "$(psql_admin "select 1 from pg_database where datname='plm'")" = 1 ] || psql_admin "create database plm owner plm"
-PGPASSWORD=plm psql -q -h 127.0.0.1 -U plm -d plm -v ON_ERROR_STOP=1 -f src/Schema.sql -f stubs/HostTables.sql
+PGPASSWORD=plm PGOPTIONS='-c client_min_messages=warning' psql -q -h 127.0.0.1 -U plm -d plm -v ON_ERROR_STOP=1 -f src/Schema.sql -f stubs/HostTables.sql
+
+# The file warehouse stand-in
+export PLM_WAREHOUSE_DIR="$run/warehouse"
+mono stubs/Warehouse/bin/Debug/net48/Kingdee.WarehouseStub.exe http://127.0.0.1:8091/ "$PLM_WAREHOUSE_DIR" > "$run/warehouse.log" 2>&1 &
+pids+=($!)
 
 # The web host
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$root/site" /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &

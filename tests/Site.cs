@@ -15,6 +15,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
     public class Site
     {
         public static readonly string Url = Environment.GetEnvironmentVariable("PLM_URL") ?? "http://127.0.0.1:8080";
+        public const string WarehouseUrl = "http://127.0.0.1:8091/";
         const string Db = "Host=127.0.0.1;Username=plm;Password=plm;Database=plm";
         static readonly Random random = new Random();
         static readonly JsonSerializerSettings ignoreNulls = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
@@ -104,6 +105,16 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
             Exec("INSERT INTO T_PLM_PDM_BASE_D (FID, FFILEID) VALUES (@p0, @p1)", documentId, fileId);
             Exec("INSERT INTO T_PLM_PDM_PHYSICALFILE (FFILEID, FFILENAME, FFILESIZETEXT) VALUES (@p0, @p1, '1KB')", fileId, fileName);
             Exec("INSERT INTO T_PLM_CFG_RELATEDOBJECT (FID, FRELATEDOBJECT) VALUES (@p0, @p1)", productId, documentId);
+        }
+
+        /// <summary>Puts a file into the warehouse stand-in's folder under a new file id.</summary>
+        public static string AddWarehouseFile(byte[] content)
+        {
+            string folder = Environment.GetEnvironmentVariable("PLM_WAREHOUSE_DIR")
+                ?? System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.run/warehouse");
+            string fileId = NewName("file");
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, fileId), content);
+            return fileId;
         }
 
         /// <summary>A person in the mobile platform's directory stand-in.</summary>

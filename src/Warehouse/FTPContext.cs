@@ -40,9 +40,6 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                 // LoginType defaults to "1" when the key is absent.
                 var loginType = ftpcode["LoginType"] == null ? "1" : ftpcode["LoginType"].Value<string>();
                 ServiceContext = $"LoginUrl={loginurl}&UserToken={token}&LoginType={loginType}";
-                // The setter always ends by setting the flag to true, overwriting the DTSOK value
-                // read a few lines above.
-                IsDTSOK = true;
             }
         }
 
