@@ -93,9 +93,9 @@ namespace Kingdee.K3.PLM.Common.Core.Utility
         }
 
         /// <summary>Runs the query; each row is a DynamicObject keyed by column name.</summary>
-        public DynamicObject[] ExecuteDynamicObject(PLMContext ctx, string sql, params NpgsqlParameter[] parameters)
+        public DynamicObject[] ExecuteDynamicObject(PLMContext ctx, string sql)
         {
-            return Query(sql, parameters, () => new DynamicObject());
+            return Query(sql, new NpgsqlParameter[0], () => new DynamicObject());
         }
 
         public object ExecuteScalar(PLMContext ctx, string sql, params NpgsqlParameter[] parameters)
