@@ -59,18 +59,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
 
         public static void Exec(string sql, params object[] values)
         {
-            using (var connection = new NpgsqlConnection(Db))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    for (int i = 0; i < values.Length; i++)
-                    {
-                        command.Parameters.AddWithValue("p" + i, values[i] ?? DBNull.Value);
-                    }
-                    command.ExecuteNonQuery();
-                }
-            }
+            Scalar(sql, values);
         }
 
         public static object Scalar(string sql, params object[] values)
@@ -82,7 +71,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
                 {
                     for (int i = 0; i < values.Length; i++)
                     {
-                        command.Parameters.AddWithValue("p" + i, values[i]);
+                        command.Parameters.AddWithValue("p" + i, values[i] ?? DBNull.Value);
                     }
                     return command.ExecuteScalar();
                 }
