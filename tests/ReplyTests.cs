@@ -54,6 +54,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
             var replies = answer["data"]["replys"];
             Assert.Equal(new[] { "first", "second" }, replies.Select(r => (string)r["content"]));
             Assert.Equal(new[] { "Erin " + author, "Finn " + reader }, replies.Select(r => (string)r["createUserName"]));
+            var secondPage = site.Plm(new { actionName = "GetReplyList", topicId, page = 2, pageCount = 1 });
+            Assert.Equal(2, (int)secondPage["data"]["totalCount"]);
+            Assert.Equal("second", (string)secondPage["data"]["replys"].Single()["content"]);
         }
 
         [Fact]

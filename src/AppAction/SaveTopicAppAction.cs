@@ -77,7 +77,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                     if (!string.IsNullOrWhiteSpace(productId) && !string.IsNullOrWhiteSpace(createUserOpenId) && !string.IsNullOrWhiteSpace(annotation)
                         && !string.IsNullOrWhiteSpace(title) && !string.IsNullOrWhiteSpace(content))
                     { // 非空 合法
-                        if (CloudHubUserManager.Instance.IsSynchronized(ctx, createUserOpenId) == true)
+                        if (CloudHubUserManager.Instance.IsSynchronized(ctx, createUserOpenId) == false)
                         {
                             result.code = 1;
                             result.msg = ResManager.LoadKDString("单前用户未进行cloud同步，不可创建沟通！", "0034086000016128", SubSystemType.PLM);
@@ -118,7 +118,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                                             ID = topic["ID"] == null ? "" : topic["ID"].ToString(),
                                             annotation = topic["Annotation"] == null || topic["PICTYPE"] == null ? "" : topic["PICTYPE"] + "," + Convert.ToBase64String((byte[])topic["Annotation"]),
                                             content = topic["Content"] == null ? "" : topic["Content"].ToString(),
-                                            createTime = topic["CreateTime"] == null ? "" : Convert.ToDateTime(communicate["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss"),
+                                            createTime = topic["CreateTime"] == null ? "" : Convert.ToDateTime(topic["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss"),
                                             createUserOpenId = topic["CreatUserOpenID"] == null ? "" : topic["CreatUserOpenID"].ToString(),
                                             isTop = topic["IsTop"] == null ? 0 : int.Parse(topic["IsTop"].ToString()),
                                             title = topic["Title"] == null ? "" : topic["Title"].ToString()

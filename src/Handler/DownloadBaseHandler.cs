@@ -62,7 +62,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
 
             var requestParams = requestBody.DeserializeObject<JSONObject>();
 
-            if (!requestParams.ContainsKey("fileId"))
+            if (requestParams == null || !requestParams.ContainsKey("fileId"))
             {
 
                 result.code = 1;
@@ -90,6 +90,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
                         foreach (string tempFileId in fileIdArr)
                         {
                             imageArr[tempIndex] = "data:image/png;base64," + httpClient.DownloadBase64("http://" + context.Request.Url.Authority + "/" + tempFileId);
+                            if (!string.IsNullOrEmpty(httpClient.LastMessage))
+                                throw new Exception(httpClient.LastMessage);
                             tempIndex++;
                         }
 

@@ -102,9 +102,11 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
                     var currentHost = "http://" + context.Request.Url.Authority + context.Request.ApplicationPath;
                     var currentUrl = WarehouseManager.Instance.GetCurrentWarehouseUrl(ctx);
 
-                    var client = new HttpClient(currentUrl, string.Format("LoginUrl={0}/&UserToken={1}/&LoginType={2}", currentHost, ctx.UserToken, ctx.LoginType), "fps");
+                    var client = new HttpClient(currentUrl, string.Format("LoginUrl={0}&UserToken={1}&LoginType={2}", currentHost, ctx.UserToken, ctx.LoginType), "fps");
 
                     var bytes = client.DownloadByte("http://" + context.Request.Url.Authority + "/" + fileId);
+                    if (bytes == null)
+                        throw new Exception(client.LastMessage);
                     result.data = bytes;
                     result.code = 0;
                     result.msg = "OK！";

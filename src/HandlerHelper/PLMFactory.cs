@@ -44,7 +44,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.HandlerHelper
             {
                 string[] actionStrArr = actionNameDict[actionName].Split(',');
                 string vcClassName = actionStrArr[0];
-                string assemblyName = path + "\\" + actionName + ".dll";
+                string assemblyName = path + "\\" + actionStrArr[1] + ".dll";
                 Assembly currentAssembly = Assembly.LoadFrom(assemblyName);
                 type = currentAssembly.GetType(vcClassName);
             }

@@ -30,8 +30,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         public bool IsSynchronized(PLMContext context, string UserOpenID)
         {
             object objResult = PLMDBUtils.Instance.ExecuteScalar(context, "SELECT 1 FROM T_SEC_XTuserMap WHERE FOPENID=@FOPENID", PLMDBUtils.Instance.GetAParameter("@FOPENID", KDDbType.String,UserOpenID));
-            // Returns true when no mapping row exists for the open ID.
-            return objResult == null;
+            // Returns true when a mapping row exists for the open ID.
+            return objResult != null;
         }
 
         public PersonResult GetPerson(PLMContext context, int type, string[] array)

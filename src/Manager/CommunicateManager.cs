@@ -102,7 +102,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             {
                 cusers = CloudHubUserManager.Instance.GetCreatUserName(ctx, openIds);
 
-                ParallelQuery<CommunicateModel> cms = cmlist.AsParallel().WithDegreeOfParallelism(Environment.ProcessorCount - 1);
+                ParallelQuery<CommunicateModel> cms = cmlist.AsParallel().WithDegreeOfParallelism(Math.Max(1, Environment.ProcessorCount - 1));
                 cms.ForAll(item =>
                 {
                     JoinUserModel user = cusers.FirstOrDefault(t => t.userOpenId == item.createUserOpenId);
@@ -206,7 +206,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         {
             try
             {
-                DynamicObject df = Instance.Load(ctx, new object[] { communicateID.ToString() })[0];
+                DynamicObject df = Instance.Load(ctx, new object[] { communicateID.ToString() }).FirstOrDefault();
                 if (df == null)
                 {
                     ex = ResManager.LoadKDString("沟通查找失败", "0034086000016131", SubSystemType.PLM);

@@ -95,7 +95,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                 }
                 else
                 {
-                    DynamicObject[] dy = new DynamicObject[joinUsers.Length];
+                    List<DynamicObject> dy = new List<DynamicObject>();
                     for (int i = 0; i < joinUsers.Length; i++)
                     {
                         string safeOpenId = joinUsers[i] == null ? null : joinUsers[i].Replace("'", "''");
@@ -103,7 +103,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
 
                         foreach (DynamicObject dynamic in d)
                         {
-                            dy[i] = dynamic;
+                            dy.Add(dynamic);
                         }
                     }
                     foreach (DynamicObject dynamic in dy)

@@ -56,7 +56,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         {
             List<ReplyModel> list = new List<ReplyModel>();
             #region db查询
-            string sql = string.Format(@"select * from T_PLM_STD_Reply a where FTOPICID = {0} order by FCREATETIME", topicID, start, end);
+            string sql = string.Format(@"select * from (select row_number()over(order by FCREATETIME) rownumber,a.* from T_PLM_STD_Reply a where FTOPICID = {0}) as t where rownumber>{1} and rownumber<{2}", topicID, start, end);
             var listreply = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
             #endregion
             List<JoinUserModel> cusers = new List<JoinUserModel>();
@@ -84,7 +84,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             if (listreply.Count > 0)
             {
                 cusers = CloudHubUserManager.Instance.GetCreatUserName(ctx, kids);
-                ParallelQuery<ReplyModel> query = list.AsParallel().WithDegreeOfParallelism(Environment.ProcessorCount - 1);
+                ParallelQuery<ReplyModel> query = list.AsParallel().WithDegreeOfParallelism(Math.Max(1, Environment.ProcessorCount - 1));
                 query.ForAll(delegate (ReplyModel item)
                 {
                     JoinUserModel user = cusers.FirstOrDefault(t => t.userOpenId == item.createUserOpenId);

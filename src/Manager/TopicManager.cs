@@ -1,3 +1,4 @@
+using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.K3.PLM.Common.Core.BOSBridge;
@@ -8,6 +9,7 @@ using Kingdee.K3.PLM.OpenApi.FileService.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Transactions;
 
 namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
 {
@@ -159,6 +161,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         {
             try
             {
+                using var scope = new KDTransactionScope(TransactionScopeOption.Required);
                 // Every pinned topic under the subject is unpinned first, so that at most one ends
                 // up pinned.
                 var objects = Instance.Load(ctx, " FCOMMUNICATEID=" + communicateID + " AND FISTOP = 1", QueryLimitedType.NoLimit);
@@ -186,11 +189,12 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                 }
                 else
                 {
-                    // By this point the previously pinned topics have already been unpinned, so a
-                    // failed lookup leaves the subject with none pinned.
+                    // The previously pinned topics were unpinned above; leaving without Complete
+                    // rolls that back, so they stay pinned.
                     ex = ResManager.LoadKDString("查找话题失败！", "0034086000016136", SubSystemType.BOS, new object[0]);
                     return false;
                 }
+                scope.Complete();
                 return true;
             }
             catch (Exception ex0)
