@@ -66,6 +66,21 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
         }
 
         [Fact]
+        public void AnIdTheWarehouseDoesNotHoldIsAnError()
+        {
+            string missing = Site.NewName("missing");
+            foreach (var answer in new[]
+            {
+                site.Post("DownloadFileHandler.ashx", new { fileId = missing }),
+                site.Post("DownloadBaseHandler.ashx", new { fileId = Site.AddWarehouseFile(content) + "," + missing }),
+            })
+            {
+                Assert.Equal(1, (int)answer["code"]);
+                Assert.Contains("没有找到(" + missing + ")对应的数据", (string)answer["msg"]);
+            }
+        }
+
+        [Fact]
         public void TheClientReadsCopiesAndAsksTheWarehouse()
         {
             string fileId = Site.AddWarehouseFile(content);
@@ -82,6 +97,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Tests
             string err = null;
             client.DownloadFile(local, "/files/data" + fileId + ".PDM", ref err);
             Assert.Null(err);
+            Assert.Equal(content, File.ReadAllBytes(local));
+            client.DownloadFile(local, fileId, ref err);
             Assert.Equal(content, File.ReadAllBytes(local));
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", client.GetFileTime(fileId));
             string copy = Site.NewName("copy");

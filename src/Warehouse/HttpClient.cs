@@ -114,6 +114,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             {
                 HttpProxy proxy = GetProxy(true);
                 int tryTime = 0;
+                string lastMessage = string.Empty;
                 while (tryTime < 100)
                 {
                     try
@@ -123,8 +124,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                     }
                     catch (Exception exp)
                     {
-                        err = exp.Message;
-                        if (err.Contains("timed out") || err.Contains("transport connection") || err.Contains(ResManager.LoadKDString("传输连接", "0034086000016149", SubSystemType.PLM)) || err.Contains(ResManager.LoadKDString("操作终止", "0034086000016150", SubSystemType.PLM)) || err.Contains(ResManager.LoadKDString("超时", "0034086000016151", SubSystemType.PLM)))
+                        lastMessage = exp.Message;
+                        if (lastMessage.Contains("timed out") || lastMessage.Contains("transport connection") || lastMessage.Contains(ResManager.LoadKDString("传输连接", "0034086000016149", SubSystemType.PLM)) || lastMessage.Contains(ResManager.LoadKDString("操作终止", "0034086000016150", SubSystemType.PLM)) || lastMessage.Contains(ResManager.LoadKDString("超时", "0034086000016151", SubSystemType.PLM)))
                         {
                             Thread.Sleep(1000);
                             tryTime += 1;
@@ -137,7 +138,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                 }
                 if (tryTime >= 100)
                 {
-                    throw new Exception(err);
+                    throw new Exception(lastMessage);
                 }
             }
             catch (Exception exp)
@@ -184,6 +185,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                         {
                             err = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(err.Substring(0, err.Length - "[Base64]".Length)));
                         }
+                        this.LastMessage = "ERR:" + err;
                         return null;
                     }
                 }

@@ -36,14 +36,17 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
         public void Interrupt()
         {
             _runningFlag = false;
-            foreach (HttpWebRequest request in _requests)
+            lock (_requests)
             {
-                try
+                foreach (HttpWebRequest request in _requests)
                 {
-                    request.Abort();
-                }
-                catch
-                {
+                    try
+                    {
+                        request.Abort();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }
@@ -114,7 +117,10 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             //设置HTTP请求缓存策略的NoCacheNoStore值，启动在HTTP请求和响应过程中不缓存
             HttpRequestCachePolicy noCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             request.CachePolicy = noCachePolicy;
-            _requests.Add(request);
+            lock (_requests)
+            {
+                _requests.Add(request);
+            }
             return request;
         }
         #endregion
@@ -184,6 +190,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
         {
             if (response.StatusCode != HttpStatusCode.OK)
             {
+                response.Close();
                 throw new Exception(string.Format("{0}:{1}", response.StatusCode, response.StatusDescription));
             }
         }
@@ -289,7 +296,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             ToDTSFile(fileID);
             string hash = GetFileHash(fileID);
             long size = GetFileLength(fileID);
-            if (hash == "")
+            if (string.IsNullOrEmpty(hash))
             {
                 throw new Exception(string.Format(ResManager.LoadKDString("没有找到({0})对应的数据", "120022000000641", SubSystemType.PLM), fileID));
             }
@@ -332,7 +339,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             ToDTSFile(fileID);
             string hash = GetFileHash(fileID);
             long size = GetFileLength(fileID);
-            if (hash == "")
+            if (string.IsNullOrEmpty(hash))
             {
                 throw new Exception(string.Format(ResManager.LoadKDString("没有找到({0})对应的数据", "120022000000641", SubSystemType.PLM), fileID));
             }
@@ -372,9 +379,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                     return data;
                 }
             }
-            catch (Exception)
+            catch (Exception exp)
             {
-                return null;
+                throw new Exception(exp.Message);
             }
         }
 
@@ -389,7 +396,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             ToDTSFile(fileID);
             string hash = GetFileHash(fileID);
             long size = GetFileLength(fileID);
-            if (hash == "")
+            if (string.IsNullOrEmpty(hash))
             {
                 throw new Exception(string.Format(ResManager.LoadKDString("没有找到({0})对应的数据", "0034086000016152", SubSystemType.PLM), fileID));
             }
@@ -404,7 +411,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             byte[] buffer = new byte[max];
             try
             {
-                using (FileStream fs = destFile.Open(System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read))
+                using (FileStream fs = destFile.Open(System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read))
                 {
                     using (Stream responseStream = response.GetResponseStream())
                     {
@@ -439,7 +446,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             ToDTSFile(fileID);
             string hash = GetFileHash(fileID);
             long size = GetFileLength(fileID);
-            if (hash == "")
+            if (string.IsNullOrEmpty(hash))
             {
                 throw new Exception(string.Format(ResManager.LoadKDString("没有找到({0})对应的数据", "120022000000641", SubSystemType.PLM), fileID));
             }

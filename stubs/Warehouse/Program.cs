@@ -66,7 +66,7 @@ namespace Kingdee.WarehouseStub
                     break;
                 case "GetHash":
                     var hashed = File(request, "FileID");
-                    text = "";
+                    text = "-1";
                     if (hashed.Exists)
                     {
                         using (var md5 = MD5.Create())
