@@ -21,25 +21,25 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                 ftpCode = value;
                 // The setter expects base64 UTF-8 JSON and throws on bad input after ftpCode has
                 // already been stored.
-                var ftpcode = JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Convert.FromBase64String(ftpCode)));
-                if (ftpcode["UserToken"] == null)
+                var code = JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Convert.FromBase64String(ftpCode)));
+                if (code["UserToken"] == null)
                     throw new Exception(LanguageHelper.LoadKDString("没有提供凭证！", "20170222172025"));
-                if (ftpcode["LoginUrl"] == null)
+                if (code["LoginUrl"] == null)
                     throw new Exception(LanguageHelper.LoadKDString("没有提供站点地址！", "20170222172026"));
-                if (ftpcode["WarehouseUrl"] == null)
+                if (code["WarehouseUrl"] == null)
                     throw new Exception(LanguageHelper.LoadKDString("没有提供站点地址！", "20170222172026"));
-                string token = ftpcode["UserToken"].Value<string>();
-                string loginurl = ftpcode["LoginUrl"].Value<string>();
-                _warehouseUrl = ftpcode["WarehouseUrl"].Value<string>();
+                string token = code["UserToken"].Value<string>();
+                string loginUrl = code["LoginUrl"].Value<string>();
+                _warehouseUrl = code["WarehouseUrl"].Value<string>();
                 // A missing DTSOK key reads as false.
-                _isDtsOk = ftpcode["DTSOK"] != null && ftpcode["DTSOK"].Value<bool>();
+                _isDtsOk = code["DTSOK"] != null && code["DTSOK"].Value<bool>();
                 if (string.IsNullOrWhiteSpace(token))
                     throw new Exception(LanguageHelper.LoadKDString("提供凭证为空！", "2017022217208"));
-                if (string.IsNullOrWhiteSpace(loginurl))
+                if (string.IsNullOrWhiteSpace(loginUrl))
                     throw new Exception(LanguageHelper.LoadKDString("提供站点地址为空！", "20170222172029"));
                 // LoginType defaults to "1" when the key is absent.
-                var loginType = ftpcode["LoginType"] == null ? "1" : ftpcode["LoginType"].Value<string>();
-                ServiceContext = $"LoginUrl={loginurl}&UserToken={token}&LoginType={loginType}";
+                var loginType = code["LoginType"] == null ? "1" : code["LoginType"].Value<string>();
+                ServiceContext = $"LoginUrl={loginUrl}&UserToken={token}&LoginType={loginType}";
             }
         }
 

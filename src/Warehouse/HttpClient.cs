@@ -66,8 +66,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                     catch (Exception exp)
                     {
                         string err = exp.Message;
-                        int x = err.IndexOf("[Base64]");
-                        if (x >= 0)
+                        if (err.IndexOf("[Base64]") >= 0)
                         {
                             err = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(err.Substring(0, err.Length - "[Base64]".Length)));
                         }
@@ -85,8 +84,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                 sw.Write(ResManager.LoadKDString("浏览文件出现错误:", "0034086000016148", SubSystemType.PLM) + exp.Message);
                 sw.Flush();
                 sw.Close();
-                string lm = "ERR:" + exp.Message;
-                this.LastMessage = lm;
+                this.LastMessage = "ERR:" + exp.Message;
             }
         }
         /// <summary>
@@ -151,7 +149,6 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
 
         public override byte[]  DownloadByte(string ftpPath)
         {
-            byte[] result;
             string id = System.IO.Path.GetFileName(ftpPath);
             //去掉pdm后缀
             string fileID = id;
@@ -174,14 +171,12 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                 {
                     try
                     {
-                        result = proxy.DownloadByte(fileID);
-                        return result;
+                        return proxy.DownloadByte(fileID);
                     }
                     catch (Exception exp)
                     {
                         string err = exp.Message;
-                        int x = err.IndexOf("[Base64]");
-                        if (x >= 0)
+                        if (err.IndexOf("[Base64]") >= 0)
                         {
                             err = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(err.Substring(0, err.Length - "[Base64]".Length)));
                         }
@@ -196,8 +191,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             }
             catch (Exception exp)
             {
-                string lm = "ERR:" + exp.Message;
-                this.LastMessage = lm;
+                this.LastMessage = "ERR:" + exp.Message;
                 return null;
             }
 
@@ -238,8 +232,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
                     catch (Exception exp)
                     {
                         string err = exp.Message;
-                        int x = err.IndexOf("[Base64]");
-                        if (x >= 0)
+                        if (err.IndexOf("[Base64]") >= 0)
                         {
                             err = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(err.Substring(0, err.Length - "[Base64]".Length)));
                         }
@@ -255,8 +248,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             }
             catch (Exception exp)
             {
-                string lm = "ERR:" + exp.Message;
-                this.LastMessage = lm;
+                this.LastMessage = "ERR:" + exp.Message;
                 return result;
             }
         }
@@ -265,8 +257,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             try
             {
                 HttpProxy proxy = GetProxy(false);
-                bool result = proxy.IsConnected();
-                return result;
+                return proxy.IsConnected();
             }
             catch
             {
@@ -286,13 +277,13 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             }
             string id = file;
             //去掉pdm后缀
-            int loop = id.IndexOf(".");
-            if (loop > 0)
+            int dotIndex = id.IndexOf(".");
+            if (dotIndex > 0)
             {
-                string suffix = file.Substring(loop).ToUpper();
+                string suffix = file.Substring(dotIndex).ToUpper();
                 if (suffix == ".PDM")
                 {
-                    id = id.Substring(0, loop);
+                    id = id.Substring(0, dotIndex);
                     //去除dataxxx
                     if (id.StartsWith("data", StringComparison.OrdinalIgnoreCase))
                     {

@@ -306,7 +306,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             values["FileID"] = fileID;
             values["GetOriginFile"] = true;
             values["Offset"] = 0;
-            HttpWebResponse response = (HttpWebResponse)GetResponse(url, values);
+            HttpWebResponse response = GetResponse(url, values);
             int max = 1024 * 1024;
             byte[] buffer = new byte[max];
             try
@@ -349,7 +349,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             values["FileID"] = fileID;
             values["GetOriginFile"] = true;
             values["Offset"] = 0;
-            HttpWebResponse response = (HttpWebResponse)GetResponse(url, values);
+            HttpWebResponse response = GetResponse(url, values);
             int max = 1024 * 1024;
             byte[] buffer = new byte[max];
             try
@@ -406,7 +406,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             values["FileID"] = fileID;
             values["GetOriginFile"] = true;
             values["Offset"] = 0;
-            HttpWebResponse response = (HttpWebResponse)GetResponse(url, values);
+            HttpWebResponse response = GetResponse(url, values);
             int max = 1024 * 1024;
             byte[] buffer = new byte[max];
             try
@@ -458,7 +458,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
             values["Offset"] = 0;
 
 
-            HttpWebResponse response = (HttpWebResponse)GetResponse(url, values);
+            HttpWebResponse response = GetResponse(url, values);
             int max = 1024 * 1024;
             byte[] buffer = new byte[max];
 

@@ -34,8 +34,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
         /// 下载方法
         /// </summary>
         /// <param name="stream"></param>
-        /// <param name="ftpadss"></param>
-        public abstract void DownloadFileStream(System.IO.Stream stream, string ftpadss);
+        /// <param name="ftpPath"></param>
+        public abstract void DownloadFileStream(System.IO.Stream stream, string ftpPath);
 
         /// <summary>
         /// 下载文件
@@ -148,26 +148,26 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Warehouse
         /// <summary>
         /// 获取传输客户端
         /// </summary>
-        /// <param name="PLMData"></param>
+        /// <param name="plmData"></param>
         /// <returns></returns>
-        public static TransferClient GetClient(Dictionary<string, object> PLMData)
+        public static TransferClient GetClient(Dictionary<string, object> plmData)
         {
-            string TokenKey = (string)PLMData["TokenKey"];
-            int AccessorType = 1;
-            string GlobalIdentity = "";
+            string tokenKey = (string)plmData["TokenKey"];
+            int accessorType = 1;
+            string globalIdentity = "";
 
-            if(PLMData.ContainsKey("AccessorType"))
+            if(plmData.ContainsKey("AccessorType"))
             {
-                AccessorType = (int)PLMData["AccessorType"];
+                accessorType = (int)plmData["AccessorType"];
             }
-            if(PLMData.ContainsKey("GlobalIdentity"))
+            if(plmData.ContainsKey("GlobalIdentity"))
             {
-                GlobalIdentity = (string)PLMData["GlobalIdentity"];
+                globalIdentity = (string)plmData["GlobalIdentity"];
             }
             //客户端-》http服务器
-            HttpClient c = new HttpClient(FTPContext.WarehouseUrl, FTPContext.ServiceContext,TokenKey);
-            c.AccessorType = AccessorType;
-            c.GlobalIdentity = GlobalIdentity;
+            HttpClient c = new HttpClient(FTPContext.WarehouseUrl, FTPContext.ServiceContext,tokenKey);
+            c.AccessorType = accessorType;
+            c.GlobalIdentity = globalIdentity;
             return c;
         }
 
