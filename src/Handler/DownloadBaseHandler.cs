@@ -84,9 +84,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
                         int tempIndex = 0;
 
                         string token = AccessorTokenCenter.Instance.Register(ctx.UserId, 101).Key.ToString();
-                        string currloginUrl = "http://" + context.Request.Url.Authority + context.Request.ApplicationPath;
+                        string currentLoginUrl = "http://" + context.Request.Url.Authority + context.Request.ApplicationPath;
                         string warehouseUrl = WarehouseManager.Instance.GetCurrentWarehouseUrl(ctx);
-                        var httpClient = new HttpClient(warehouseUrl, $"LoginUrl={currloginUrl}&UserToken={ctx.UserToken}&LoginType={ctx.LoginType}", "fps");
+                        var httpClient = new HttpClient(warehouseUrl, $"LoginUrl={currentLoginUrl}&UserToken={ctx.UserToken}&LoginType={ctx.LoginType}", "fps");
                         foreach (string tempFileId in fileIdArr)
                         {
                             imageArr[tempIndex] = "data:image/png;base64," + httpClient.DownloadBase64("http://" + context.Request.Url.Authority + "/" + tempFileId);

@@ -97,7 +97,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
             {
                 try
                 {
-                    var accesssToken = AccessorTokenCenter.Instance.Register(ctx.UserId, 101).Key.ToString();
+                    var accessToken = AccessorTokenCenter.Instance.Register(ctx.UserId, 101).Key.ToString();
                      
                     var currentHost = "http://" + context.Request.Url.Authority + context.Request.ApplicationPath;
                     var currentUrl = WarehouseManager.Instance.GetCurrentWarehouseUrl(ctx);
@@ -117,9 +117,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Handler
                     try
                     {
                         result.code = 1;
-                        string key = ex.ToString();
-                        var serData = Convert.FromBase64String(key);
-                        result.msg = System.Text.Encoding.Default.GetString(serData);
+                        result.msg = Encoding.Default.GetString(Convert.FromBase64String(ex.ToString()));
                     }
                     catch {
                         result.code = 1;

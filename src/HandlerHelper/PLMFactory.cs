@@ -30,11 +30,11 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.HandlerHelper
             //缓存池里面加载
             if (actionClassCachedDict.ContainsKey(actionName))
             {
-                var cahcedAction = actionClassCachedDict[actionName] as IProductAppAction;
+                var cachedAction = actionClassCachedDict[actionName] as IProductAppAction;
 
-                if (cahcedAction != null)
+                if (cachedAction != null)
                 {
-                    return cahcedAction;
+                    return cachedAction;
                 }
             }
 
@@ -70,17 +70,17 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.HandlerHelper
         /// <summary>
         /// 获取请求方法
         /// </summary>
-        /// <param name="assemlyfileRootPath">dll文件的根目录</param>
+        /// <param name="assemblyFileRootPath">dll文件的根目录</param>
         /// <param name="className">类库名称</param>
         /// <returns></returns>
-        public static Type GetActionType(string assemlyfileRootPath, string className)
+        public static Type GetActionType(string assemblyFileRootPath, string className)
         {
             Assembly assembly = null;
             List<string> classNameList = className.Split('.').ToList();
             for (int i = classNameList.Count - 1; i > 0; i--)
             {
                 var tmpClassName = string.Join(".", classNameList.GetRange(0, i));
-                var dllPath = string.Format("{0}\\{1}.dll", assemlyfileRootPath, tmpClassName);
+                var dllPath = string.Format("{0}\\{1}.dll", assemblyFileRootPath, tmpClassName);
                 if (File.Exists(dllPath))
                 {
                     assembly = Assembly.Load(tmpClassName);
@@ -94,8 +94,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.HandlerHelper
             {
                 return null;
             }
-            
-            assembly.GetType(className);
+
             return assembly.GetType(className);
         }
 
