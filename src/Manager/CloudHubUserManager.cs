@@ -27,9 +27,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             }
         }
 
-        public bool IsSynchronized(PLMContext context, string UserOpenID)
+        public bool IsSynchronized(PLMContext context, string userOpenID)
         {
-            object objResult = PLMDBUtils.Instance.ExecuteScalar(context, "SELECT 1 FROM T_SEC_XTuserMap WHERE FOPENID=@FOPENID", PLMDBUtils.Instance.GetAParameter("@FOPENID", KDDbType.String,UserOpenID));
+            object objResult = PLMDBUtils.Instance.ExecuteScalar(context, "SELECT 1 FROM T_SEC_XTuserMap WHERE FOPENID=@FOPENID", PLMDBUtils.Instance.GetAParameter("@FOPENID", KDDbType.String,userOpenID));
             // Returns true when a mapping row exists for the open ID.
             return objResult != null;
         }
@@ -50,12 +50,12 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                 string path = rootPath.Substring(0, rootPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
                 // The key file is expected at App_Data\<FEID>.key.
-                string ConfigFilePath = path + "\\App_Data\\" + string.Format("{0}.key", setEntity["FEID"]);
+                string configFilePath = path + "\\App_Data\\" + string.Format("{0}.key", setEntity["FEID"]);
 
                 string appUrl = "https://kingdee.yunzhijia.com/";
 
                 OpenAccessHelper helper = new OpenAccessHelper(eid,
-                     ConfigFilePath, appUrl);
+                     configFilePath, appUrl);
 
                 rs = helper.GetPerson(type, array);
                 return rs;

@@ -47,9 +47,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         {
             List<CommunicateModel> cmlist = new List<CommunicateModel>();
             string safeOpenId = CreatUserOpenId == null ? null : CreatUserOpenId.Replace("'", "''");
-            string ceatUserCommunicate = string.Format("select * from (select row_number()over(order by FCREATETIME) rownumber,c.* from T_PLM_STD_COMMUNICATE c  where c.FCreatUserOpenId = '{0}' or c.fid in(select Fcommunicateid from T_PLM_STD_JoinUser where Fuseropenid = '{0}')) as t where rownumber>{1} and rownumber<{2}",
+            string creatUserCommunicateSql = string.Format("select * from (select row_number()over(order by FCREATETIME) rownumber,c.* from T_PLM_STD_COMMUNICATE c  where c.FCreatUserOpenId = '{0}' or c.fid in(select Fcommunicateid from T_PLM_STD_JoinUser where Fuseropenid = '{0}')) as t where rownumber>{1} and rownumber<{2}",
                 safeOpenId, start, end);
-            List<DynamicObject> creatUserCommunicatelist = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, ceatUserCommunicate).ToList();
+            List<DynamicObject> creatUserCommunicatelist = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, creatUserCommunicateSql).ToList();
             List<JoinUserModel> cusers = new List<JoinUserModel>();
 
             string[] openIds = new string[creatUserCommunicatelist.Count];
@@ -109,9 +109,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                     item.createUserName = user == null ? "" : user.userName;
                 });
             }
-            string s = string.Format("select c.fid from T_PLM_STD_COMMUNICATE c left join T_PLM_STD_JoinUser j on c.fid = j.Fcommunicateid where c.FCreatUserOpenId = '{0}' or j.Fuseropenid = '{0}' group by c.fid",
+            string sqlCount = string.Format("select c.fid from T_PLM_STD_COMMUNICATE c left join T_PLM_STD_JoinUser j on c.fid = j.Fcommunicateid where c.FCreatUserOpenId = '{0}' or j.Fuseropenid = '{0}' group by c.fid",
                  safeOpenId);
-            List<DynamicObject> list = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, s).ToList();
+            List<DynamicObject> list = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sqlCount).ToList();
             if (list.Count > 0)
             {
                 count = list.Count;
@@ -200,30 +200,30 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         /// <param name="ctx">上下文</param>
         /// <param name="communicateID">沟通编码</param>
         /// <param name="userOpenID">操作人OpenId</param>
-        /// <param name="ex">错误信息</param>
+        /// <param name="err">错误信息</param>
         /// <returns>成功或失败</returns>
-        public bool SetCommunicateOver(PLMContext ctx, long communicateID, string userOpenID, ref string ex)
+        public bool SetCommunicateOver(PLMContext ctx, long communicateID, string userOpenID, ref string err)
         {
             try
             {
                 DynamicObject df = Instance.Load(ctx, new object[] { communicateID.ToString() }).FirstOrDefault();
                 if (df == null)
                 {
-                    ex = ResManager.LoadKDString("沟通查找失败", "0034086000016131", SubSystemType.PLM);
+                    err = ResManager.LoadKDString("沟通查找失败", "0034086000016131", SubSystemType.PLM);
                     return false;
                 }
                 if (df["CREATUSEROPENID"].ToString() != userOpenID)
                 {
-                    ex = ResManager.LoadKDString("非创建人无法结束沟通！", "0034086000016132", SubSystemType.PLM);
+                    err = ResManager.LoadKDString("非创建人无法结束沟通！", "0034086000016132", SubSystemType.PLM);
                     return false;
                 }
                 df["State"] = 0;
                 Instance.UpdateOrSave(ctx, df);
                 return true;
             }
-            catch (Exception ew)
+            catch (Exception ex)
             {
-                ex = ew.ToString();
+                err = ex.ToString();
                 return false;
             }
         }

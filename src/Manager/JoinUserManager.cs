@@ -75,9 +75,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         /// <param name="communicateID">沟通编码</param>
         /// <param name="joinUsers">参与人</param>
         /// <param name="type">为"1"时添加，否则删除</param>
-        /// <param name="ex">错误信息</param>
+        /// <param name="err">错误信息</param>
         /// <returns>成功或失败</returns>
-        public bool SaveJoinUser(PLMContext ctx, long communicateID, string[] joinUsers, string type, ref string ex)
+        public bool SaveJoinUser(PLMContext ctx, long communicateID, string[] joinUsers, string type, ref string err)
         {
             try
             {
@@ -118,9 +118,9 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
 
                 return true;
             }
-            catch (Exception ew)
+            catch (Exception ex)
             {
-                ex = ew.ToString();
+                err = ex.ToString();
                 return false;
             }
         }

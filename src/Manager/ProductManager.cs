@@ -16,26 +16,26 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             get { return Kingdee.K3.PLM.Common.Framework.SingletonBuilder<ProductManager>.Instance; }
         }
 
-        public List<DynamicObject> GetProductList(PLMContext ctx, string Search, int start, int end, ref int count)
+        public List<DynamicObject> GetProductList(PLMContext ctx, string search, int start, int end, ref int count)
         {
-            string safeSearch = Search == null ? "" : Search.Replace("'", "''");
+            string safeSearch = search == null ? "" : search.Replace("'", "''");
             string sql = string.Format(@"select * from (select row_number()over(order by b.fid) rownumber,B.FID,b.FMASTERID,B.FCODE,c.fcode as yw,L.FNAME,b.FBUILDVER,e.FSpecification,e.FModel FROM T_PLM_PDM_BASE B LEFT JOIN T_PLM_PDM_BASE_L L ON B.FID =L.FID AND L.FLOCALEID = 2052 left join t_plm_cfg_category c on b.fcategoryid = c.fid LEFT JOIN T_PLM_PDM_BASE_0 E ON B.FID = E.FID WHERE B.FID > 0 AND B.FISCHANGEOBJECT != 1 AND B.FCATEGORYID >=1010000000000000000 AND B.FCATEGORYID < 1020000000000000000 AND (L.FNAME Like '%{0}%' or e.FSpecification Like '%{0}%')) as t where rownumber>{1} and rownumber<{2}", safeSearch, start, end);
-            var listreply = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
+            var listProduct = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
             string sqlCount = string.Format(@"select count(*) as count FROM T_PLM_PDM_BASE B LEFT JOIN T_PLM_PDM_BASE_L L ON B.FID =L.FID AND L.FLOCALEID = 2052 left join t_plm_cfg_category c on b.fcategoryid = c.fid LEFT JOIN T_PLM_PDM_BASE_0 E ON B.FID = E.FID WHERE B.FID > 0 AND B.FISCHANGEOBJECT != 1 AND B.FCATEGORYID >=1010000000000000000 AND B.FCATEGORYID < 1020000000000000000 AND (L.FNAME Like '%{0}%' or e.FSpecification Like '%{0}%')", safeSearch);
             var listCount = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sqlCount).ToList();
             if (listCount.Count > 0)
             {
                 count = int.Parse(listCount[0]["count"].ToString());
             }
-            return listreply;
+            return listProduct;
         }
 
         public ProductModel GetProductDetail(PLMContext ctx, long proID)
         {
             string sql = string.Format(@"select B.FID,b.FMASTERID,B.FCODE,c.fcode as yw,L.FNAME,b.FBUILDVER,e.FSpecification,e.FModel FROM T_PLM_PDM_BASE B LEFT JOIN T_PLM_PDM_BASE_L L ON B.FID =L.FID AND L.FLOCALEID = 2052 left join t_plm_cfg_category c on b.fcategoryid = c.fid LEFT JOIN T_PLM_PDM_BASE_0 E ON B.FID = E.FID WHERE B.FID > 0 AND B.FISCHANGEOBJECT != 1 AND B.FCATEGORYID >=1010000000000000000 AND B.FCATEGORYID < 1020000000000000000 AND B.FID = {0}", proID);
-            var listreply = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
+            var listProduct = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
             ProductModel model = new ProductModel();
-            foreach (var item in listreply)
+            foreach (var item in listProduct)
             {
                 model = new ProductModel()
                 {
@@ -90,13 +90,13 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             var list = PLMDBUtils.Instance.ExecuteDynamicObject(ctx, sql).ToList();
             foreach(var item in list)
             {
-                PFileModel pPicModel = new PFileModel()
+                PFileModel pFileModel = new PFileModel()
                 {
                     ID = item["ffileid"] == null ? "" : item["ffileid"].ToString(),
                     name = item["ffilename"] == null ? "" : item["ffilename"].ToString(),
                     fielSize = item["ffilesizetext"] == null ? "" : item["ffilesizetext"].ToString()
                 };
-                result.Add(pPicModel);
+                result.Add(pFileModel);
             }
 
             return result;

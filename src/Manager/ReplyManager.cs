@@ -62,8 +62,8 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             List<JoinUserModel> cusers = new List<JoinUserModel>();
             #region 使用目标列表的子线程读取回复发表人昵称
 
-            string[] kids = new string[listreply.Count];
-            int kidsnum = 0;
+            string[] openIds = new string[listreply.Count];
+            int i = 0;
             foreach (DynamicObject t in listreply)
             {
                 ReplyModel model = new ReplyModel()
@@ -78,12 +78,12 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                     createUserOpenId = t["FCreatUserOpenID"] == null ? "" : t["FCreatUserOpenID"].ToString()
                 };
                 list.Add(model);
-                kids[kidsnum] = model.createUserOpenId;
-                kidsnum++;
+                openIds[i] = model.createUserOpenId;
+                i++;
             }
             if (listreply.Count > 0)
             {
-                cusers = CloudHubUserManager.Instance.GetCreatUserName(ctx, kids);
+                cusers = CloudHubUserManager.Instance.GetCreatUserName(ctx, openIds);
                 ParallelQuery<ReplyModel> query = list.AsParallel().WithDegreeOfParallelism(Math.Max(1, Environment.ProcessorCount - 1));
                 query.ForAll(delegate (ReplyModel item)
                 {
@@ -139,15 +139,15 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
             newobj["ParentId_Id"] = string.IsNullOrWhiteSpace(parentId) ? 0 : Convert.ToInt64(parentId);
             newobj["CREATETIME"] = PLMDateTime.GetNow(ctx);
             newobj["TopicID_Id"] = topicID;
-            DynamicObject Savedobj = Instance.Save(ctx, newobj);
-            model.FID = Savedobj["ID"] == null ? "" : Savedobj["ID"].ToString();
-            model.FMASTERID = Savedobj["MsterID"] == null ? "" : Savedobj["MsterID"].ToString();
-            model.createTime = Savedobj["CreateTime"] == null ? "" : Convert.ToDateTime(Savedobj["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss");
-            model.createUserOpenId = Savedobj["CreatUserOpenID"] == null ? "" : Savedobj["CreatUserOpenID"].ToString();
-            model.content = Savedobj["Content"] == null ? "" : Savedobj["Content"].ToString();
-            model.parentId = Savedobj["ParentId_Id"] == null ? "" : Savedobj["ParentId_Id"].ToString();
-            model.pic = Savedobj["Pic"] == null || Savedobj["PICTYPE"]== null ? "" : Savedobj["PICTYPE"] + "," + Convert.ToBase64String((byte[])Savedobj["Pic"]);
-            model.topicId = Savedobj["TopicID_Id"] == null ? "" : Savedobj["TopicID_Id"].ToString();
+            DynamicObject savedObj = Instance.Save(ctx, newobj);
+            model.FID = savedObj["ID"] == null ? "" : savedObj["ID"].ToString();
+            model.FMASTERID = savedObj["MsterID"] == null ? "" : savedObj["MsterID"].ToString();
+            model.createTime = savedObj["CreateTime"] == null ? "" : Convert.ToDateTime(savedObj["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss");
+            model.createUserOpenId = savedObj["CreatUserOpenID"] == null ? "" : savedObj["CreatUserOpenID"].ToString();
+            model.content = savedObj["Content"] == null ? "" : savedObj["Content"].ToString();
+            model.parentId = savedObj["ParentId_Id"] == null ? "" : savedObj["ParentId_Id"].ToString();
+            model.pic = savedObj["Pic"] == null || savedObj["PICTYPE"]== null ? "" : savedObj["PICTYPE"] + "," + Convert.ToBase64String((byte[])savedObj["Pic"]);
+            model.topicId = savedObj["TopicID_Id"] == null ? "" : savedObj["TopicID_Id"].ToString();
 
             return model;
         }

@@ -157,7 +157,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
         /// <param name="ctx">上下文</param>
         /// <param name="topicId">话题ID</param>
         /// <returns></returns>
-        public bool SetTopicTop(PLMContext ctx, long communicateID, long topicId, ref string ex)
+        public bool SetTopicTop(PLMContext ctx, long communicateID, long topicId, ref string err)
         {
             try
             {
@@ -191,16 +191,16 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.Manager
                 {
                     // The previously pinned topics were unpinned above; leaving without Complete
                     // rolls that back, so they stay pinned.
-                    ex = ResManager.LoadKDString("查找话题失败！", "0034086000016136", SubSystemType.BOS, new object[0]);
+                    err = ResManager.LoadKDString("查找话题失败！", "0034086000016136", SubSystemType.BOS, new object[0]);
                     return false;
                 }
                 scope.Complete();
                 return true;
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                // Failures are reported through ex and false instead of being thrown.
-                ex = ex0.ToString();
+                // Failures are reported through err and false instead of being thrown.
+                err = ex.ToString();
                 return false;
             }
         }
