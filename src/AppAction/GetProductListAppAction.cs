@@ -59,7 +59,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
 
                 foreach (DynamicObject tempModel in dataArray)
                 {
-                    ProductModel tempProductMode = new ProductModel
+                    ProductModel tempProductModel = new ProductModel
                     {
                         FID = tempModel["FID"] == null ? "" : tempModel["FID"].ToString(),
                         FMASTERID = tempModel["FMASTERID"] == null ? "" : tempModel["FMASTERID"].ToString(),
@@ -72,12 +72,12 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                             version = tempModel["FBUILDVER"] == null ? "" : tempModel["FBUILDVER"].ToString()
                        }
                     };
-                    List<PPicModel> pics = new ProductManager().GetProductPic(ctx, Convert.ToInt64(tempProductMode.FID));
+                    List<PPicModel> pics = new ProductManager().GetProductPic(ctx, Convert.ToInt64(tempProductModel.FID));
                     if (pics.Count > 0)
                     {
-                        tempProductMode.fileId = pics[0].ID;
+                        tempProductModel.fileId = pics[0].ID;
                     }
-                    products.Add(tempProductMode);
+                    products.Add(tempProductModel);
                 }
 
                 ReturnProductModel returnProductModel = new ReturnProductModel() { totalCount = totalCount, products = products };

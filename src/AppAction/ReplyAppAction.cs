@@ -41,7 +41,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                 {
                     ReplyModel rm = new ReplyModel();
                     string topicId = postParams[FileServiceParamKey.topicId].ToString();
-                    string replyUseOpenId = postParams[FileServiceParamKey.replyUserOpenId].ToString();
+                    string replyUserOpenId = postParams[FileServiceParamKey.replyUserOpenId].ToString();
                     string pic = "";
                     if (postParams.ContainsKey(FileServiceParamKey.pic))
                     {
@@ -60,10 +60,10 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                     string[] imgArray = pic.Split(',');
                     string imgType = imgArray.Length > 1 ? imgArray[0] : "";
                     byte[] imgContent = imgArray.Length > 1 ? Convert.FromBase64String(imgArray[1].Replace(" ", "+")) : null;
-                    if (!string.IsNullOrWhiteSpace(topicId) && !string.IsNullOrWhiteSpace(replyUseOpenId)
+                    if (!string.IsNullOrWhiteSpace(topicId) && !string.IsNullOrWhiteSpace(replyUserOpenId)
                         && !string.IsNullOrWhiteSpace(content))
                     {
-                        rm = ReplyManager.Instance.SaveReply(ctx, replyUseOpenId, imgContent, content, parentId, Convert.ToInt64(topicId), imgType);
+                        rm = ReplyManager.Instance.SaveReply(ctx, replyUserOpenId, imgContent, content, parentId, Convert.ToInt64(topicId), imgType);
                         returnModel.data = rm;
                     }
                     else

@@ -72,7 +72,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                     string[] joinUserArr = joinUsers.Split(',');
                     string[] annotationArr = annotation.Split(',');
                     string pictype = annotationArr.Length > 1 ? annotationArr[0] : "";
-                    byte[] annotationB = annotationArr.Length > 1 ? Convert.FromBase64String(annotationArr[1].Replace(" ", "+")) : null;
+                    byte[] annotationBytes = annotationArr.Length > 1 ? Convert.FromBase64String(annotationArr[1].Replace(" ", "+")) : null;
 
                     if (!string.IsNullOrWhiteSpace(productId) && !string.IsNullOrWhiteSpace(createUserOpenId) && !string.IsNullOrWhiteSpace(annotation)
                         && !string.IsNullOrWhiteSpace(title) && !string.IsNullOrWhiteSpace(content))
@@ -107,7 +107,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                                         joinUserManager.SaveJoinUser(ctx, joinUserArr, Convert.ToInt64(communicate["ID"]));
 
 
-                                        DynamicObject topic = (new TopicManager()).SaveTopic(ctx, title, content, annotationB, createUserOpenId, Convert.ToInt64(communicate["ID"]), msgType, pictype);
+                                        DynamicObject topic = (new TopicManager()).SaveTopic(ctx, title, content, annotationBytes, createUserOpenId, Convert.ToInt64(communicate["ID"]), msgType, pictype);
                                         returnData.FID = communicate["ID"] == null ? "" : communicate["ID"].ToString();
                                         returnData.FMasterID = communicate["msterID"] == null ? "" : communicate["msterID"].ToString();
                                         returnData.createTime = communicate["CreateTime"] == null ? "" : Convert.ToDateTime(communicate["CreateTime"]).ToString("yyyy-MM-dd HH:mm:ss");
@@ -154,7 +154,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                                         //增加主题的参与人
                                         JoinUserManager joinUserManager = new JoinUserManager();
                                         joinUserManager.SaveJoinUser(ctx, joinUserArr, communicateIdToLong);
-                                        DynamicObject topic = (new TopicManager()).SaveTopic(ctx, title, content, annotationB, createUserOpenId, communicateIdToLong, msgType, pictype);
+                                        DynamicObject topic = (new TopicManager()).SaveTopic(ctx, title, content, annotationBytes, createUserOpenId, communicateIdToLong, msgType, pictype);
                                         returnData.currentTopic = new TopicModel()
                                         {
                                             ID = topic["ID"] == null ? "" : topic["ID"].ToString(),
@@ -188,7 +188,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                                         //增加主题的参与人
                                         JoinUserManager joinUserManager = new JoinUserManager();
                                         joinUserManager.SaveJoinUser(ctx, joinUserArr, communicateIdToLong);
-                                        DynamicObject topic = (new TopicManager()).UpdateTopic(ctx, title, content, annotationB, Convert.ToInt64(topicid), pictype);
+                                        DynamicObject topic = (new TopicManager()).UpdateTopic(ctx, title, content, annotationBytes, Convert.ToInt64(topicid), pictype);
                                         returnData.currentTopic = new TopicModel()
                                         {
                                             ID = topic["ID"] == null ? "" : topic["ID"].ToString(),

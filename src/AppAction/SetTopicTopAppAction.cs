@@ -43,7 +43,7 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
             {
                 try
                 {
-                    List<Model.TopicModel> topicsALL = new List<TopicModel>();
+                    List<TopicModel> topics = new List<TopicModel>();
                     string communicateId = postParams["communicateId"].ToString();
                     string topicId = postParams["topicId"].ToString();
 
@@ -73,14 +73,14 @@ namespace Kingdee.K3.PLM.OpenApi.FileService.AppAction
                         int totalCount = 0;
                         int start = (currPage - 1) * pageCount;
                         int end = currPage * pageCount + 1;
-                        topicsALL = (new TopicManager()).GetTopicList(ctx, Convert.ToInt64(communicateId),start, end, ref totalCount);
+                        topics = (new TopicManager()).GetTopicList(ctx, Convert.ToInt64(communicateId),start, end, ref totalCount);
 
-                        Model.ReturnTopicModel returnDataTem = new Model.ReturnTopicModel()
+                        ReturnTopicModel returnTopicModel = new ReturnTopicModel()
                         {
                             totalCount = totalCount,
-                            topics = topicsALL
+                            topics = topics
                         };
-                        result.data = returnDataTem;
+                        result.data = returnTopicModel;
                     }
                     else
                     {
